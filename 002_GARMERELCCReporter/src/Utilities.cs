@@ -62,11 +62,11 @@ namespace GARMEREL.CC.Reporter
         {
             Header hRet = new Header();
 
-            // Hard-coded strings
-            string tenantid = "<tenant-id>";
-            string clientsecret = "<client-secret>";
-            string endpoint = "https://keyvault.example/";
-            string clientid = "<client-id>";
+            // The vault and its credentials come from the settings; the secret names are hard-coded
+            string tenantid = Settings.Default["tenantid"].ToString();
+            string clientsecret = Settings.Default["clientsecret"].ToString();
+            string endpoint = Settings.Default["endpoint"].ToString();
+            string clientid = Settings.Default["clientid"].ToString();
             string headername = "headername";
             string headervalue = "headervalue";
 
