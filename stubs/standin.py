@@ -60,8 +60,9 @@ class Handler(BaseHTTPRequestHandler):
             challenge = f'Bearer authorization="{AUTHORITY}{TENANT}", resource="https://localhost"'
             return self.answer(401, {'error': {'code': 'Unauthorized', 'message': 'no valid token'}},
                                headers=[('WWW-Authenticate', challenge)])
-        name = path.rstrip('/').split('/')[-1]
-        if not path.startswith('/secrets/') or name not in VAULT_SECRETS:
+        found = re.match(r'/secrets/([^/]+)', path)
+        name = found and found.group(1)
+        if name not in VAULT_SECRETS:
             return self.answer(404, {'error': {'code': 'SecretNotFound', 'message': f'no secret {name}'}})
         self.answer(200, {'value': VAULT_SECRETS[name], 'id': f'{VAULT}/secrets/{name}/1'})
 
