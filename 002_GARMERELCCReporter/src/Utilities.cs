@@ -131,6 +131,8 @@ namespace GARMEREL.CC.Reporter
                 if (ProxySettings.GetValue("ProxyPort") != null)
                     proxyPort = ProxySettings.GetValue("ProxyPort").ToString();
 
+                ProxySettings.Close();
+
                 // A port is appended even when no server text was set, giving a string starting
                 // with a comma.
                 if (proxyEnable != "0")
@@ -161,6 +163,7 @@ namespace GARMEREL.CC.Reporter
                 process.Start();
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
+                process.Close();
 
                 // No proxy configured gives an empty string.
                 if (output.Contains("Direct access"))
