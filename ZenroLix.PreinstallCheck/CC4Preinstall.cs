@@ -238,8 +238,7 @@ namespace ZenroLix.PreinstallCheck
 					// The type attribute must hold at least five comma-separated parts, class name
 					// first then the assembly's display name parts; fewer throws and aborts the
 					// whole check.
-					String[] parts = { split[1], ",", split[2], ",", split[3], ",", split[4] };
-					String assembly = String.Concat(parts);
+					String assembly = split[1] + "," + split[2] + "," + split[3] + "," + split[4];
 
 					Assembly a = Assembly.Load(assembly);
 					Type t = a.GetType(clazz, false, true);
@@ -256,10 +255,10 @@ namespace ZenroLix.PreinstallCheck
 
 				foreach (XmlElement message in doc.SelectNodes("/preinstall/messages/message[@errorCode and @message]"))
 				{
-					XmlNode attr1 = message.Attributes["errorCode"];
-					if (attr1 == null) continue;
+					XmlNode errorCode = message.Attributes["errorCode"];
+					if (errorCode == null) continue;
 
-					int code = int.Parse(attr1.Value);
+					int code = int.Parse(errorCode.Value);
 
 					if (_messages.ContainsKey(code))
 					{
