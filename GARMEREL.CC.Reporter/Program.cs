@@ -141,8 +141,7 @@ namespace GARMEREL.CC.Reporter
                     // ReadAllText never returns null, so an empty file is still posted.
                     if (sContent == null) Utilities.HandleError("ccreport.json is empty or null", 102, true, bPauseOnError);
                     LogWriter.LogWrite("Formatting report content");
-                    var json = sContent;
-                    HttpContent content = new StringContent(json, Encoding.UTF8, "application/json");
+                    HttpContent content = new StringContent(sContent, Encoding.UTF8, "application/json");
 
                     LogWriter.LogWrite("Posting report");
                     HttpResponseMessage result = httpClient.PostAsync(sConnectionURI, content).Result;
@@ -151,7 +150,7 @@ namespace GARMEREL.CC.Reporter
                     {
                         LogWriter.LogWrite("Received success code to post");
                         string sId = result.Content.ReadAsStringAsync().Result;
-                        LogWriter.LogWrite("ID: " + sId.ToString());
+                        LogWriter.LogWrite("ID: " + sId);
                     }
                     else
                     {

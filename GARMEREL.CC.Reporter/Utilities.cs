@@ -42,9 +42,9 @@ namespace GARMEREL.CC.Reporter
         {
             return Uri.IsWellFormedUriString(uri, UriKind.Absolute)
                 &&
-                Uri.TryCreate(uri, UriKind.Absolute, out Uri ValdiatedUri)
+                Uri.TryCreate(uri, UriKind.Absolute, out Uri ValidatedUri)
                 &&
-                (ValdiatedUri.Scheme == Uri.UriSchemeHttp || ValdiatedUri.Scheme == Uri.UriSchemeHttps);
+                (ValidatedUri.Scheme == Uri.UriSchemeHttp || ValidatedUri.Scheme == Uri.UriSchemeHttps);
 
         }
 
@@ -141,7 +141,7 @@ namespace GARMEREL.CC.Reporter
             catch (Exception ex)
             {
                 LogWriter LogWriter = new LogWriter("");
-                LogWriter.LogWrite("Exception whilst reading IE Proxy details from registry. Exception : " + ex.Message.ToString());
+                LogWriter.LogWrite("Exception whilst reading IE Proxy details from registry. Exception : " + ex.Message);
             }
             return ProxyDtls;
         }
@@ -191,7 +191,7 @@ namespace GARMEREL.CC.Reporter
             catch (Exception ex)
             {
                 LogWriter LogWriter = new LogWriter("");
-                LogWriter.LogWrite("Exception whilst reading System Proxy details from registry. Exception : " + ex.Message.ToString());
+                LogWriter.LogWrite("Exception whilst reading System Proxy details from registry. Exception : " + ex.Message);
                 return ProxyDtls;
             }
             return ProxyDtls;
